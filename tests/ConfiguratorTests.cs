@@ -97,6 +97,7 @@ namespace Tests
         {
             Assert.EndsWith("Error, zygo serial number format is invalid.", Configure(""));
             Assert.Equal(0x7F, Remote(Serial).NodeId);
+            Assert.Equal(RemoteState.Operational, Remote(Serial).State);
 
             Assert.EndsWith("Configuration complete." + Environment.NewLine, Configure("AB1223045"));
             Assert.Equal(0x49, Remote(Serial).NodeId);

@@ -30,9 +30,18 @@ namespace Tests
 
         private static void SetFiles(string network, string mpx, string mp8)
         {
-            Environment.SetEnvironmentVariable(ZygoCanBridge.NetworkSetting, network == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, network));
-            Environment.SetEnvironmentVariable("MPX_CAL_FILE", mpx == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, mpx));
-            Environment.SetEnvironmentVariable("MP8_CAL_FILE", mp8 == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, mp8));
+            string[] settings = { ZygoCanBridge.NetworkSetting, "MPX_CAL_FILE", "MP8_CAL_FILE" };
+            string[] files = { network, mpx, mp8 };
+            for (int i = 0; i < settings.Length; i++)
+            {
+                Environment.SetEnvironmentVariable(settings[i], files[i] == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, files[i]));
+            }
+        }
+
+        private void Open()
+        {
+            form = new MainForm();
+            form.Show();
         }
 
         private T Find<T>(string name) where T : Control
@@ -44,8 +53,7 @@ namespace Tests
         {
             if (form == null)
             {
-                form = new MainForm();
-                form.Show();
+                Open();
             }
             Find<TextBox>("txtSerialNumber").Text = serial;
             Find<Button>("btnConfigure").PerformClick();
@@ -60,8 +68,7 @@ namespace Tests
         [Fact]
         public void StartOpensTheWindowReadyToConfigure()
         {
-            form = new MainForm();
-            form.Show();
+            Open();
             Assert.True(Find<Button>("btnConfigure").Enabled);
             Assert.Equal("Canc&el", Find<Button>("btnCancel").Text);
 
@@ -75,8 +82,7 @@ namespace Tests
         [InlineData(false, 0x48)]
         public void ConfigureStoresTheNodeIdInTheRemoteWithTheSerialNumber(bool secondary, byte nodeId)
         {
-            form = new MainForm();
-            form.Show();
+            Open();
             Find<CheckBox>("chkSecondaryWand").Checked = secondary;
             StandInRemote other = StandInBridge.Network[0].Remotes.Single(remote => remote.Identity[4] != Serial);
             byte otherNodeId = other.NodeId;
@@ -133,7 +139,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BridgeWhoseMacMatchesNoCalibrationFileIsNotUsed()
+        public void CalibrationMacThatNoBridgeHasIsNotFound()
         {
             string calFile = Path.GetTempFileName();
             File.WriteAllText(calFile, "BridgeMacAddress = 00:0C:6E:99:99:99\n");

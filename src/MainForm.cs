@@ -181,12 +181,15 @@ namespace _6450_0118_Configurator
             }
             Connect(address);
 
-            // When the bridge connection fails, the LSS service is not started, yet the steps
-            // below still run.
+            // When the bridge connection fails, Connect has reported why and no step below runs.
             if (ZygoCanBridge.Instance.IsConnected)
             {
                 txtStatus.AppendText("LSS service starting..." + Environment.NewLine);
                 LssMaster.Instance.StartService();
+            }
+            else
+            {
+                return;
             }
 
             const IdentityObjectFeatures features = IdentityObjectFeatures.SerialNumber | IdentityObjectFeatures.ProductCode | IdentityObjectFeatures.VendorId;
@@ -273,9 +276,9 @@ namespace _6450_0118_Configurator
                 return false;
             }
 
-            // The length check uses the untrimmed text, while the letter checks above use the
-            // trimmed text, so leading spaces shift the digit fields read below.
-            if (serial.Length < 9)
+            // The length check uses the trimmed text, as the parse does; the digit fields below are
+            // read from the untrimmed text, so leading spaces shift them and the serial is rejected.
+            if (partNumPortion.Length < 9)
             {
                 return false;
             }

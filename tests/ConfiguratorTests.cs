@@ -112,7 +112,7 @@ namespace Tests
         [Fact]
         public void SerialNumbersOfTheWrongFormAreRejected()
         {
-            foreach (string serial in new[] { "1B1223045", "AB1253045", "AB12230" })
+            foreach (string serial in new[] { "1B1223045", "AB1253045", "AB12230", "AB12230  " })
             {
                 Assert.EndsWith("Error, zygo serial number format is invalid.", Configure(serial));
             }
@@ -146,7 +146,7 @@ namespace Tests
             try
             {
                 Environment.SetEnvironmentVariable("MPX_CAL_FILE", calFile);
-                Assert.StartsWith("Bridge not found on local network.", Configure("AB1223045"));
+                Assert.Equal("Bridge not found on local network.", Configure("AB1223045"));
             }
             finally
             {

@@ -265,20 +265,20 @@ namespace _6450_0118_Configurator
                 return false;
             }
 
-            string partNumPortion = serial.Trim();
-            if (partNumPortion.Length < 2)
+            string trimmedSerial = serial.Trim();
+            if (trimmedSerial.Length < 2)
             {
                 return false;
             }
 
-            if (! Char.IsLetter(partNumPortion, 0) || ! Char.IsLetter(partNumPortion, 1))
+            if (! Char.IsLetter(trimmedSerial, 0) || ! Char.IsLetter(trimmedSerial, 1))
             {
                 return false;
             }
 
             // The length check uses the trimmed text, as the parse does; the digit fields below are
             // read from the untrimmed text, so leading spaces shift them and the serial is rejected.
-            if (partNumPortion.Length < 9)
+            if (trimmedSerial.Length < 9)
             {
                 return false;
             }
@@ -365,8 +365,8 @@ namespace _6450_0118_Configurator
 
         public void Connect(BridgeMacAddress address)
         {
-            ZygoCanBridge zygoCapBridge = ZygoCanBridge.Instance;
-            BridgeAddressCollection bridges = zygoCapBridge.EnumerateBridges();
+            ZygoCanBridge zygoCanBridge = ZygoCanBridge.Instance;
+            BridgeAddressCollection bridges = zygoCanBridge.EnumerateBridges();
             if (bridges.Count == 0)
             {
                 txtStatus.AppendText("Error scanning for bridges, none found.");
@@ -395,7 +395,7 @@ namespace _6450_0118_Configurator
             {
                 // Only ZygoCanOpenException is reported in the status box; other exceptions
                 // propagate to the caller.
-                zygoCapBridge.Connect(selectedAddress, false);
+                zygoCanBridge.Connect(selectedAddress, false);
             }
             catch (ZygoCanOpenException ex)
             {

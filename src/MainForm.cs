@@ -195,8 +195,7 @@ namespace _6450_0118_Configurator
             const IdentityObjectFeatures features = IdentityObjectFeatures.SerialNumber | IdentityObjectFeatures.ProductCode | IdentityObjectFeatures.VendorId;
 
             // Serial number entered by user
-            bool valid = ValidateZygoSerialNumber(txtSerialNumber.Text);
-            if (!valid)
+            if (!ValidateZygoSerialNumber(txtSerialNumber.Text))
             {
                 txtStatus.AppendText("Error, zygo serial number format is invalid.");
                 return;
@@ -205,7 +204,7 @@ namespace _6450_0118_Configurator
 
             // Revision is passed as 0 and is left out of the feature mask, so it does not take
             // part in the match.
-            Zygo.Metrology.Can.DS301.IdentityObject identityObject = new IdentityObject(features, ZygoVendorId, RemoteProductCode, 0, serialNum);
+            IdentityObject identityObject = new IdentityObject(features, ZygoVendorId, RemoteProductCode, 0, serialNum);
             
             txtStatus.AppendText("CAN set state all nodes (pre-operational)." + Environment.NewLine);
             // Node id 0 addresses every node, so all nodes leave operational state before LSS
@@ -322,7 +321,7 @@ namespace _6450_0118_Configurator
             string letters = serial.Substring(0, 2).ToUpper();
             // Two letters map to a 0..675 index (AA=0, AB=1, BA=26) that is scaled by 5300000, so
             // "AB1223045" gives 5300000 + 12000 + 2300000 + 45 = 7612045.
-            uint number = (uint)(((letters[0] - 'A')) * 26);
+            uint number = (uint)((letters[0] - 'A') * 26);
             number += (uint) (letters[1] - 'A');
             // With letters up to ZZ, 675 * 5300000 exceeds the uint range, so later letter pairs
             // wrap around silently.
@@ -355,11 +354,9 @@ namespace _6450_0118_Configurator
                 {
                     ZygoCanBridge.Instance.Disconnect();
                 }
-                return;
             }
             catch (Exception)
             {
-                return;
             }
         }
 

@@ -18,7 +18,7 @@ namespace _6450_0118_Configurator
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message, "Configuration Error");
+                MessageBox.Show(ex.Message, "Configuration Error");
             }
         }
     }

@@ -9,7 +9,7 @@ using Zygo.Metrology.Can.ZygoCan.Bridge;
 
 namespace Tests
 {
-    /// <summary>The configurator's jobs, run on its window with the sample network and calibration files.</summary>
+    /// <summary>The configurator's window, run with the sample network and calibration files.</summary>
     public class ConfiguratorTests : IDisposable
     {
         private const uint Serial = 7612045;
